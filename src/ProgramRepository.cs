@@ -16,7 +16,6 @@ using TaskManager.Application.Domain;
 using TaskManager.Application.Domain.Events;
 using TaskManager.Application.Domain.Program;
 using TaskManager.Application.Domain.Program.Events;
-using TaskManager.Application.Messages;
 using TaskManager.Application.Messages.Repositories;
 using static FunctionalProgramming.Prelude;
 
@@ -68,6 +67,9 @@ internal sealed class ProgramRepository : RepositoryAgent<Program, ProgramName>
             await arg.Handler.Send(new ProgramNotFound(arg.OldName));
         }
         
+        // An unknown old name leaves the store unchanged and only reports ProgramNotFound.
+        if (_programs.ContainsKey(arg.OldName) == false) return;
+
         _programs.Remove(arg.OldName);
         // The new entry is a fresh snapshot built from the name alone, and it replaces any entry
         // already stored under the new name.

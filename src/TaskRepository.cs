@@ -8,7 +8,6 @@
  */
 using AgentModel;
 using AgentModel.Contract;
-using AgentModel.Error;
 using AgentModel.Implementations;
 using AgentModel.Messages.EventStore;
 using TaskManager.Application.Domain;

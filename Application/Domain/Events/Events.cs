@@ -1,0 +1,5 @@
+namespace TaskManager.Application.Domain.Events;
+
+public sealed record RepositoryReseted : DomainEvent;
+
+public sealed record TaskManagerStored(Guid ComponentUId) : DomainEvent;

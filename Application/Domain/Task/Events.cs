@@ -1,0 +1,7 @@
+using FunctionalProgramming;
+
+namespace TaskManager.Application.Domain.Task.Events;
+
+public sealed record TaskStored(TaskSnapshot Snapshot) : DomainEvent;
+
+public sealed record TaskRemoved(Guid UniqueId, FList<ProgramLink> LinkedPrograms) : DomainEvent;
