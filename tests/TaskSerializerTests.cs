@@ -115,7 +115,7 @@ public sealed class TaskSerializerTests : IDisposable
         var missing = await Open(Path.Combine(_layer.Folder, "Missing.task"), Guid.NewGuid());
         var empty = await Open(holdingNull, Guid.NewGuid());
 
-        Assert.IsType<FileNotFoundException>(missing.Match(_ => null, ex => ex));
-        Assert.IsType<InvalidOperationException>(empty.Match(_ => null, ex => ex));
+        Assert.IsType<FileNotFoundException>(missing.Match<Exception?>(_ => null, ex => ex));
+        Assert.IsType<InvalidOperationException>(empty.Match<Exception?>(_ => null, ex => ex));
     }
 }

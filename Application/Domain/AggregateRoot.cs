@@ -12,7 +12,7 @@ public abstract class AggregateRoot
 {
     private readonly List<DomainEvent> _recordedEvents = new();
 
-    public IReadOnlyList<DomainEvent> RecordedEvents => _recordedEvents;
+    internal IReadOnlyList<DomainEvent> RecordedEvents => _recordedEvents;
 
     public void RecordEvent(DomainEvent domainEvent) => _recordedEvents.Add(domainEvent);
 }

@@ -15,9 +15,9 @@ public readonly struct Result<T>
         _error = error;
     }
 
-    public static Result<T> Success(T value) => new(value, null);
+    internal static Result<T> Success(T value) => new(value, null);
 
-    public static Result<T> Failure(Exception error) => new(default!, error);
+    internal static Result<T> Failure(Exception error) => new(default!, error);
 
     public R Match<R>(Func<T, R> success, Func<Exception, R> failure) =>
         _error is null ? success(_value) : failure(_error);

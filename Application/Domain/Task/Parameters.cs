@@ -1,8 +1,7 @@
 /*
  * A task's settings. A parameter is built from the strings of a task file, each turned into a value
- * of its mapped type; a value's ToString gives the string back.
+ * of its mapped type in the current culture, so that the value's ToString gives the string back.
  */
-using System.Globalization;
 using TaskManager.Application.Domain.Program;
 
 namespace TaskManager.Application.Domain.Task;
@@ -31,7 +30,7 @@ public sealed record Parameter
 
     public int ChannelId { get; }
 
-    internal object ToMappedType(string text) => Convert.ChangeType(text, MappedType, CultureInfo.InvariantCulture);
+    internal object ToMappedType(string text) => Convert.ChangeType(text, MappedType);
 }
 
 /// <summary>
