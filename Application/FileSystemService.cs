@@ -29,13 +29,10 @@ public sealed class FileSystemService : IFileSystemService
         await func(stream);
     }
 
-    public void CreateDirectoryIfNotExist(string path)
-    {
-        if (!Directory.Exists(path))
-        {
-            Directory.CreateDirectory(path);
-        }
-    }
+    /// <summary>
+    /// CreateDirectory does nothing for a directory that exists.
+    /// </summary>
+    public void CreateDirectoryIfNotExist(string path) => Directory.CreateDirectory(path);
 
     public void DeleteFile(string path) => File.Delete(path);
 }

@@ -30,12 +30,12 @@ public readonly struct Result<T>
 
 public static class ResultExtensions
 {
-    public static async Task<Result<T>> Tap<T>(this Task<Result<T>> result, Action<T> action)
-    {
-        var value = await result;
-        value.Match(success => { action(success); return Unit.Default; }, _ => Unit.Default);
-        return value;
-    }
+    public static Task<Result<T>> Tap<T>(this Task<Result<T>> result, Action<T> action) =>
+        result.Tap(success =>
+        {
+            action(success);
+            return Task.CompletedTask;
+        });
 
     public static async Task<Result<T>> Tap<T>(this Task<Result<T>> result, Func<T, Task> action)
     {
