@@ -66,9 +66,15 @@ internal sealed class
             return;
         }
 
+        // A new name that another program already uses throws before anything changes.
+        if (arg.NewName != arg.OldName && this._programs.ContainsKey(arg.NewName))
+        {
+            throw new InvalidOperationException();
+        }
+
         this._programs.Remove(arg.OldName);
         // The renamed entry is a fresh snapshot holding just the new name, so nothing else from
-        // the old snapshot carries over. An existing entry under the new name is overwritten.
+        // the old snapshot carries over.
         this._programs[arg.NewName] = new ProgramSnapshot(arg.NewName);
 
         if (arg.Handler is not null)

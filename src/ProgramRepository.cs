@@ -70,9 +70,13 @@ internal sealed class ProgramRepository : RepositoryAgent<Program, ProgramName>
         // An unknown old name leaves the store unchanged and only reports ProgramNotFound.
         if (_programs.ContainsKey(arg.OldName) == false) return;
 
+        // A new name that another program already uses throws before anything changes, so that
+        // program is kept.
+        if (arg.NewName != arg.OldName && _programs.ContainsKey(arg.NewName))
+            throw new InvalidOperationException();
+
         _programs.Remove(arg.OldName);
-        // The new entry is a fresh snapshot built from the name alone, and it replaces any entry
-        // already stored under the new name.
+        // The new entry is a fresh snapshot built from the name alone.
         _programs[arg.NewName] = new ProgramSnapshot(arg.NewName);
         if (arg.Handler is not null)
         {

@@ -98,15 +98,16 @@ internal sealed class TaskSerializer : BaseReplyAgent
     private void Handle(RemoveFile command)
     {
         _savedTaskComponents.Remove(command.TaskUId);
-        _fileSystemService.DeleteFile(command.FileName);
+        _fileSystemService.DeleteFile(Path.ChangeExtension(command.FileName, Constants.TaskFileExtension));
     }
 
     private static void Handle(RenameFile c)
     {
         var newFileName = Path.Combine(Path.GetDirectoryName(c.OldFileName) ?? throw new InvalidOperationException(),
             Path.ChangeExtension(c.NewFileName, Constants.TaskFileExtension));
-        // Overwrites an existing file at the new name; both names get the task file extension.
-        File.Move(Path.ChangeExtension(c.OldFileName, Constants.TaskFileExtension), newFileName, true);
+        // A file already at the new name is kept and the move throws; both names get the task
+        // file extension.
+        File.Move(Path.ChangeExtension(c.OldFileName, Constants.TaskFileExtension), newFileName, false);
     }
 
     private Task Handle(Serialize c)

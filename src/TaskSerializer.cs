@@ -148,7 +148,7 @@ internal sealed class TaskSerializer :BaseReplyAgent
         // The cache entry is dropped before the delete, so it is gone even if deleting the file
         // throws.
         _savedTaskComponents.Remove(command.TaskUId);
-        _fileSystemService.DeleteFile(command.FileName);
+        _fileSystemService.DeleteFile(Path.ChangeExtension(command.FileName, Constants.TaskFileExtension));
     }
 
     private static void Handle(RenameFile c)
@@ -160,9 +160,9 @@ internal sealed class TaskSerializer :BaseReplyAgent
             Path.GetDirectoryName(c.OldFileName) ?? throw new InvalidOperationException(),
             Path.ChangeExtension(c.NewFileName, Constants.TaskFileExtension)
         );
-        // Overwrite is true, so an existing file with the target name is replaced. The cache needs
-        // no update because it is keyed by id, not by file name.
-        File.Move(Path.ChangeExtension(c.OldFileName, Constants.TaskFileExtension), newFileName, true);
+        // Overwrite is false, so a target name that another file already uses throws and that
+        // file is kept. The cache needs no update because it is keyed by id, not by file name.
+        File.Move(Path.ChangeExtension(c.OldFileName, Constants.TaskFileExtension), newFileName, false);
     }
 
     private Task Handle(Serialize c)

@@ -58,13 +58,21 @@ public sealed class ProgramRepositoryTests : IDisposable
     public async Task RenameMovesTheProgramToTheNewName()
     {
         await Create(new Program(new ProgramSnapshot(Name("Valve"))));
+        await Create(new Program(new ProgramSnapshot(Name("Pump"))));
         _layer.Events.Messages.Clear();
 
         await _layer.Programs.Send(new RenameProgram(Name("Valve"), Name("Mixer"), _layer.Handler));
 
         Assert.Equal([new ProgramRenamed(Name("Valve"), Name("Mixer"))], _layer.Events.Messages);
-        Assert.Equal(["Mixer"], await Names());
+        Assert.Equal(["Mixer", "Pump"], await Names());
         Assert.Null(await _layer.Programs.Ask<Program?>(new LoadProgramByName(Name("Valve"))));
+
+        // A name that another program uses is refused, and both programs are kept.
+        await _layer.Programs.Send(new RenameProgram(Name("Mixer"), Name("Pump"), _layer.Handler));
+
+        Assert.IsType<InvalidOperationException>(Assert.Single(_layer.Errors.Messages));
+        Assert.Single(_layer.Events.Messages);
+        Assert.Equal(["Mixer", "Pump"], await Names());
     }
 
     [Fact]

@@ -81,6 +81,14 @@ public sealed class TaskSerializerTests : IDisposable
 
         Assert.False(File.Exists(_task.FileName));
         Assert.True(File.Exists(Path.Combine(_layer.Folder, "Renamed.task")));
+
+        // A name that another task file uses is refused, and that file is kept.
+        var other = _layer.NewTask("Valve");
+        await Save(other);
+        await _layer.Serializer.Send(new RenameFile(other.FileName, "Renamed"));
+
+        Assert.IsType<IOException>(Assert.Single(_layer.Errors.Messages));
+        Assert.True(File.Exists(other.FileName));
     }
 
     [Fact]
@@ -92,6 +100,12 @@ public sealed class TaskSerializerTests : IDisposable
 
         Assert.False(File.Exists(_task.FileName));
         Assert.False(await HasBeenSaved(_task));
+
+        // A file name given without the extension removes the file that saving wrote.
+        await Save(_task);
+        await _layer.Serializer.Send(new RemoveFile(Path.ChangeExtension(_task.FileName, null), _task.UniqueId));
+
+        Assert.False(File.Exists(_task.FileName));
     }
 
     [Fact]
