@@ -85,19 +85,18 @@ public class TaskRepository : RepositoryAgent<TaskAggregate, Guid>
         // component id. A snapshot is written only when Update does not throw. TaskStored is
         // recorded only when a handler is present. Failures go to OnFailure when it is set,
         // otherwise to the error handler.
-        return FunctionalProgramming.TaskEx.Then(
-            FunctionalProgramming.TaskEx.Then(
-                FunctionalProgramming.TaskEx.Then(Task.CompletedTask, () => _tasks.Values.SingleOrDefault(task => task.ComponentUId == c.ComponentUId)),
-                snapshot => snapshot is null ? null : new TaskAggregate(snapshot)),
-            taskAggregate => Prelude.TryCatch(() => c.Update(taskAggregate))
-                .Tap(_ => FunctionalProgramming.OptionExtensions.AsOption(taskAggregate)
+        return Task.CompletedTask
+            .Then(() => _tasks.Values.SingleOrDefault(task => task.ComponentUId == c.ComponentUId))
+            .Then(snapshot => snapshot is null ? null : new TaskAggregate(snapshot))
+            .Then(taskAggregate => Prelude.TryCatch(() => c.Update(taskAggregate))
+                .Tap(_ => taskAggregate.AsOption()
                     .Map(task => (aggregate: task, snapshot: task.CreateSnapshot()))
                     .Tap(tuple => { _tasks[tuple.aggregate.UniqueId] = tuple.snapshot; })
-                    .Tap(tuple => FunctionalProgramming.OptionExtensions.AsOption(c.Handler)
+                    .Tap(tuple => c.Handler.AsOption()
                         .Tap(_ => tuple.aggregate.RecordEvent(new TaskStored(tuple.snapshot)))
                         .Tap(handler => handler.SendAllRecordedEvents(tuple.aggregate))))
-                .Tap(_ => FunctionalProgramming.OptionExtensions.AsOption(c.OnSuccess).Tap(func => func.Invoke()))
-                .OnFailure(ex => FunctionalProgramming.OptionExtensions.IfNone(c.OnFailure.AsOption(), () => _errorHandler.Send(ex)).Tap(func => func.Invoke(ex))));
+                .Tap(_ => c.OnSuccess.AsOption().Tap(func => func.Invoke()))
+                .OnFailure(ex => c.OnFailure.AsOption().IfNone(() => _errorHandler.Send(ex)).Tap(func => func.Invoke(ex))));
     }
 
     private async Task Handle(RemoveTaskByComponentUId c)
@@ -137,8 +136,7 @@ public class TaskRepository : RepositoryAgent<TaskAggregate, Guid>
         // Scans the values rather than using the key and returns null when no snapshot matches.
         var snapshot = _tasks.Values.SingleOrDefault(item => item.UniqueId == c.UniqueId);
         if (snapshot is null) return null;
-        var aggregate = new TaskAggregate(snapshot);
-        return aggregate;
+        return new TaskAggregate(snapshot);
     }
 
     private TaskAggregate? Handle(LoadTaskByComponentUId c)
@@ -166,7 +164,7 @@ public class TaskRepository : RepositoryAgent<TaskAggregate, Guid>
             .Then(() => _tasks.Values.Aggregate(
                 FList<TaskAggregate>.Empty,
                 (acc, currentSnapshot) =>
-                    FunctionalProgramming.OptionExtensions.AsOption(new TaskAggregate(currentSnapshot))
+                    new TaskAggregate(currentSnapshot).AsOption()
                         .Where(task => c.Specification.IsSatisfied(task))
                         .Match(
                             task => acc = acc.AddFirst(task),
@@ -181,7 +179,7 @@ public class TaskRepository : RepositoryAgent<TaskAggregate, Guid>
                 _tasks[t.UniqueId] = snapshot;
                 t.RecordEvent(new TaskStored(snapshot));
             }))
-            .Tap(_ => OptionExtensions.AsOption(c.Handler).Tap(handler => Task.WhenAll(tasks.Select(handler.SendAllRecordedEvents))))
+            .Tap(_ => c.Handler.AsOption().Tap(handler => Task.WhenAll(tasks.Select(handler.SendAllRecordedEvents))))
             .Match(_ => c.OnSuccess(), ex => _errorHandler.Send(ex).Then(() => c.OnFailure(ex))));
     }
 
