@@ -43,7 +43,6 @@ internal sealed class TaskManagerRepository : RepositoryAgent<TaskManager, Guid>
         RegisterAskHandler<LoadTaskManagerByComponentUId, TaskManager?>(Handle);
         RegisterAskHandler<LoadTaskManagerByTaskUId, TaskManager?>(Handle);
         RegisterAskHandler<LoadTaskManagerComponentUIdByTaskUId, Option<Guid>>(Handle);
-        RegisterHandler<ResetRepository>(Handle);
         RegisterHandler<CreateTaskManager>(Handle);
     }
 
@@ -112,10 +111,8 @@ internal sealed class TaskManagerRepository : RepositoryAgent<TaskManager, Guid>
             await _eventStore.Send(new RemoveEventStream(uid.ToString()));
         }
 
-        // Converting the nullable handler to an option means RepositoryReseted is sent only when a
-        // handler is present.
-        Option<DomainEventHandler> handler = c.Handler;
-        await handler.Tap(handler => handler.Send(new RepositoryReseted()));
+        // RepositoryReseted is sent only when a handler is present.
+        await c.Handler.Tap(handler => handler.Send(new RepositoryReseted()));
     }
 
     private TaskManager? Handle(LoadTaskManagerByTaskUId c)
