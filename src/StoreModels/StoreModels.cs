@@ -14,18 +14,12 @@ namespace TaskManager.DAL.StoreModels
     /// </summary>
     internal record ParameterStoreModel
     {
-        private readonly string typeName;
-        private readonly string value;
-        private readonly string min;
-        private readonly string max;
-        private readonly string defaultValue;
-        private readonly int channelId;
-        public string TypeName { get => typeName; init => typeName = value; }
-        public string Value { get => this.value; init => this.value = value; }
-        public string Min { get => min; init => min = value; }
-        public string Max { get => max; init => max = value; }
-        public string DefaultValue { get => defaultValue; init => defaultValue = value; }
-        public int ChannelId { get => channelId; init => channelId = value; }
+        public string TypeName { get; init; }
+        public string Value { get; init; }
+        public string Min { get; init; }
+        public string Max { get; init; }
+        public string DefaultValue { get; init; }
+        public int ChannelId { get; init; }
         /// <summary>
         /// Max and Min may be null, so their ToString results may be null too; Value and
         /// DefaultValue are asserted non-null.
@@ -51,10 +45,8 @@ namespace TaskManager.DAL.StoreModels
     /// </summary>
     internal record RunCountParameterStoreModel : ParameterStoreModel
     {
-        private readonly bool isEnabled;
-        private readonly string runCountValue;
-        public bool IsEnabled { get => isEnabled; init => isEnabled = value; }
-        public string RunCountValue { get => runCountValue; init => runCountValue = value; }
+        public bool IsEnabled { get; init; }
+        public string RunCountValue { get; init; }
         internal static RunCountParameterStoreModel From(RunCountParameter p) => new RunCountParameterStoreModel()
         {
             IsEnabled = p.IsEnabled,
@@ -83,10 +75,8 @@ namespace TaskManager.DAL.StoreModels
     /// </summary>
     internal record ProgramLinkStoreModel
     {
-        private readonly string programName;
-        private readonly int order;
-        public string ProgramName { get => programName; init => programName = value; }
-        public int Order { get => order; init => order = value; }
+        public string ProgramName { get; init; }
+        public int Order { get; init; }
         internal static ProgramLinkStoreModel From(ProgramLink p) => new ProgramLinkStoreModel()
         {
             Order = p.Order,
@@ -101,22 +91,14 @@ namespace TaskManager.DAL.StoreModels
     /// </summary>
     internal record TaskStoreModel
     {
-        private readonly ParameterStoreModel period;
-        private readonly ParameterStoreModel priority;
-        private readonly RunCountParameterStoreModel runCount;
-        private readonly bool isTimerOn;
-        private readonly int time;
-        private readonly int sensitivity;
-        private readonly int programLimit;
-        private readonly FList<ProgramLinkStoreModel> programLinks;
-        public ParameterStoreModel Period { get => period; init => period = value; }
-        public ParameterStoreModel Priority { get => priority; init => priority = value; }
-        public RunCountParameterStoreModel RunCount { get => runCount; init => runCount = value; }
-        public bool IsTimerOn { get => isTimerOn; init => isTimerOn = value; }
-        public int Time { get => time; init => time = value; }
-        public int Sensitivity { get => sensitivity; init => sensitivity = value; }
-        public int ProgramLimit { get => programLimit; init => programLimit = value; }
-        public FList<ProgramLinkStoreModel> ProgramLinks { get => programLinks; init => programLinks = value; }
+        public ParameterStoreModel Period { get; init; }
+        public ParameterStoreModel Priority { get; init; }
+        public RunCountParameterStoreModel RunCount { get; init; }
+        public bool IsTimerOn { get; init; }
+        public int Time { get; init; }
+        public int Sensitivity { get; init; }
+        public int ProgramLimit { get; init; }
+        public FList<ProgramLinkStoreModel> ProgramLinks { get; init; }
         /// <summary>
         /// Links are sorted by Order when saved, so the stored list stays in run order whatever
         /// order the snapshot holds them in.
